@@ -23,10 +23,10 @@ public sealed class PdfSource
 	readonly Dictionary<RenderKey, Task<BitmapSource?>> _pending = new();
 
 	/// <summary>
-	/// Cache entries are keyed per page and pixel width, so one page rendered at two widths takes
-	/// two slots.
+	/// Cache entries are keyed per page, pixel width and background, so one page rendered at two
+	/// widths takes two slots.
 	/// </summary>
-	readonly record struct RenderKey(int Page, int Width);
+	readonly record struct RenderKey(int Page, int Width, bool Transparent);
 
 	PdfSource(string path, PdfDocument doc)
 	{
@@ -66,12 +66,12 @@ public sealed class PdfSource
 		return s.Width / s.Height;
 	}
 
-	public Task<BitmapSource?> RenderAsync(int index, int pixelWidth, bool useCache = true)
+	public Task<BitmapSource?> RenderAsync(int index, int pixelWidth, bool useCache = true, bool transparent = false)
 	{
 		if (index < 0 || index >= PageCount || pixelWidth < 1) return Task.FromResult<BitmapSource?>(null);
 		// Widths are capped at 8192 before keying, so larger requests share the 8192 entry.
 		pixelWidth = Math.Min(pixelWidth, 8192);
-		var key = new RenderKey(index, pixelWidth);
+		var key = new RenderKey(index, pixelWidth, transparent);
 		if (_cache.TryGetValue(key, out var cached))
 		{
 			_lru.Remove(key);
@@ -104,6 +104,8 @@ public sealed class PdfSource
 						DestinationWidth = (uint)key.Width,
 						DestinationHeight = (uint)Math.Max(1, Math.Round(key.Width * size.Height / size.Width)),
 					};
+					// A transparent page lets the slide view's own white host show through.
+					if (key.Transparent) options.BackgroundColor = Windows.UI.Color.FromArgb(0, 255, 255, 255);
 					var buffer = new InMemoryRandomAccessStream();
 					try
 					{

@@ -186,8 +186,8 @@ public partial class PresenterWindow : Window
             Forms.Screen screen = Forms.Screen.PrimaryScreen ?? screens[0];
             // With one screen the projection must not float above the console that shares it.
             _presentation.Topmost = false;
-            ScreenHelper.MakeWindowed(this, screen, 0.9, 0.9, resizableWindow: true);
-            ScreenHelper.MakeWindowed(_presentation, screen, 0.5, 0.5, resizableWindow: false);
+            ScreenHelper.MakeWindowed(this, screen, 0.9, 0.9, maximized: true);
+            ScreenHelper.MakeWindowed(_presentation, screen, 0.5, 0.5, maximized: false);
         }
 
         Ui.SwapButton.IsEnabled = two;
@@ -220,7 +220,7 @@ public partial class PresenterWindow : Window
         {
             // Leave fullscreen for a window on the same screen.
             _presentation.Topmost = false;
-            ScreenHelper.MakeWindowed(_presentation, screen, 0.5, 0.5, resizableWindow: false);
+            ScreenHelper.MakeWindowed(_presentation, screen, 0.5, 0.5, maximized: false);
         }
         else
         {
@@ -420,7 +420,7 @@ public partial class PresenterWindow : Window
             {
                 return;
             }
-            item.Image = await _pdf.RenderAsync(item.Index, px, fromMemory: false);
+            item.Image = await _pdf.RenderAsync(item.Index, px, useCache: false);
         }
     }
 

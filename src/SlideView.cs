@@ -75,7 +75,7 @@ public sealed class SlideView : Grid
         Refresh(); // re-render at the new pixel width
     }
 
-    public void Show(PdfSource pdf, int page)
+    public void Show(PdfSource? pdf, int page)
     {
         // Showing the same page of the same document again does nothing, which avoids
         // re-rendering.
