@@ -59,6 +59,7 @@ public partial class PresenterWindow : Window
             StripWidth = Math.Round(90 * aspect) + 6,
         }));
         Ui.SetThumbs(_thumbs);
+        Ui.NextCaption.Text = Strings.Get("console.next");
 
         _presentation = new PresentationWindow(this);
 

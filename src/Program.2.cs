@@ -14,6 +14,12 @@ public static class Program
         // The app stays alive while it swaps between the empty console and the presenter, so it
         // exits only through the explicit Shutdown when the console closes.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        // The console's labels that the nested string table can't hold (ConsoleView.xaml's
+        // DynamicResource keys).
+        app.Resources.MergedDictionaries.Add(new ResourceDictionary
+        {
+            Source = new Uri("/BrontoPDF;component/ConsoleResources.xaml", UriKind.Relative),
+        });
         app.DispatcherUnhandledException += (_, e) =>
         {
             MessageBox.Show(e.Exception.ToString(), Strings.Get("app.errorTitle"),
