@@ -36,6 +36,8 @@ public sealed class EmptyConsoleWindow : Window
 		{
 			if (!e.Handled) Browse();
 		};
+		// The Button marks its own MouseLeftButtonUp handled, so it opens through Click.
+		Ui.OpenButton.Click += (_, _) => Browse();
 		Ui.RecentList.MouseLeftButtonUp += (_, e) =>
 		{
 			if (e.OriginalSource is FrameworkElement { DataContext: RecentItem item }) Choose(item.Path);

@@ -66,6 +66,7 @@ public partial class PresenterWindow : Window
         PreviewKeyDown += (_, e) => HandleKey(e, fromPresentation: false);
         Closing += (_, _) => { if (!IsQuitting) { Shutdown(this); } };
 
+        AllowDrop = true;
         // Drop a PDF anywhere in the presenter window (§14.2): consumed here, never on the audience screen.
         // Only .pdf drops are handled; anything else falls through and is ignored by the window default.
         DragOver += (_, e) =>
