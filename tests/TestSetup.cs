@@ -10,11 +10,16 @@ internal static class TestSetup
     /// <summary>The temporary folder that stands for the user's ApplicationData.</summary>
     public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "brontopdf-tests-" + Guid.NewGuid().ToString("N"));
 
-    /// <summary>Runs before any test touches AppSettings, so no test writes the real user's settings.</summary>
+    /// <summary>The update manifest that Updater reads; its folder holds the releases.</summary>
+    public static readonly string Manifest = Path.Combine(ConfigHome, "releases", "downloads.json");
+
+    /// <summary>Runs before any test touches AppSettings or Updater: no test writes the real user's
+    /// settings, and Updater, which reads BRONTO_UPDATE_URL once, asks the test manifest.</summary>
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(ConfigHome);
+        Directory.CreateDirectory(Path.GetDirectoryName(Manifest)!);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        Environment.SetEnvironmentVariable("BRONTO_UPDATE_URL", new Uri(Manifest).AbsoluteUri);
     }
 }
