@@ -223,6 +223,9 @@ public partial class ConsoleView
         Place(NextCaption, nextL, rowY);
         // Leaves 12 between the caption and the exit button.
         NextCaption.MaxWidth = Math.Max(0, W - Edge - ExitButton.DesiredSize.Width - 12 - nextL);
+        Place(ExitButton, W - Edge - ExitButton.DesiredSize.Width, ExitTop);
+        // The overview is the overlay over the whole slide area.
+        Place(OverviewPanel, 0, 0, W, H);
     }
 
     private static void Place(FrameworkElement e, double left, double top,
