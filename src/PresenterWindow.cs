@@ -54,7 +54,6 @@ public partial class PresenterWindow : Window
         _thumbs = new ObservableCollection<ThumbItem>(Enumerable.Range(0, pdf.PageCount).Select(i => new ThumbItem
         {
             Index = i,
-            ThumbWidth = OverviewThumbWidth,
             ThumbHeight = Math.Round(OverviewThumbWidth / aspect),
             StripWidth = Math.Round(90 * aspect) + 6,
         }));

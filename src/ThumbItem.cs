@@ -19,8 +19,6 @@ public sealed class ThumbItem : INotifyPropertyChanged
     /// </summary>
     public string Label => (Index + 1).ToString();
 
-    public double ThumbWidth { get; init; }
-
     public double ThumbHeight { get; init; }
 
     /// <summary>
