@@ -54,6 +54,7 @@ public static class Program
             // Guards against a second open while a presenter is already showing.
             if (presenter is not null) return;
             updater.Cancel();
+            PresenterWindow? window = null;
             try
             {
                 file = Path.GetFullPath(file);
@@ -64,7 +65,7 @@ public static class Program
                 if (presenter is not null) return;
                 settings.AddRecent(file);
                 settings.Save();
-                var window = new PresenterWindow(pdf, opt);
+                window = new PresenterWindow(pdf, opt);
                 window.Exited += () =>
                 {
                     presenter = null;
@@ -82,6 +83,8 @@ public static class Program
             }
             catch (Exception ex)
             {
+                // A presenter whose Start threw is let go, so later opens are not refused.
+                if (ReferenceEquals(presenter, window)) presenter = null;
                 MessageBox.Show(Strings.Format("errors.openFailed",
                     ("file", file), ("message", ex.Message)),
                     Strings.Get("app.name"), MessageBoxButton.OK, MessageBoxImage.Error);
