@@ -27,7 +27,7 @@ public sealed class Updater
 
     private readonly HttpClient _http = NewClient(TimeSpan.FromSeconds(20));
     /// <summary>
-    /// No overall timeout on the download client; stalls are caught per read in DownloadAsync.
+    /// No overall timeout on the download client; stalls are caught on the header wait and per read in DownloadAsync.
     /// </summary>
     private readonly HttpClient _downloadHttp = NewClient(Timeout.InfiniteTimeSpan);
     private readonly AppSettings _settings;
@@ -250,9 +250,17 @@ public sealed class Updater
             else
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, release.Url);
-                response = await _downloadHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel);
-                response.EnsureSuccessStatusCode();
-                source = await response.Content.ReadAsStreamAsync(cancel);
+                // The header wait gets the same 30 second stall limit as each read below.
+                using var headers = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+                headers.CancelAfter(TimeSpan.FromSeconds(30));
+                response = await _downloadHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headers.Token);
+                // The response is disposed here if it fails before the using block takes it.
+                try
+                {
+                    response.EnsureSuccessStatusCode();
+                    source = await response.Content.ReadAsStreamAsync(cancel);
+                }
+                catch { response.Dispose(); throw; }
             }
             using (response)
             await using (source)
