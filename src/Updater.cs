@@ -15,6 +15,8 @@ namespace BrontoPDF;
 public sealed class Updater
 {
     private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(24);
+    /// The longest a download waits for the response headers, or for any one read.
+    private static readonly TimeSpan StallLimit = TimeSpan.FromSeconds(30);
     public static readonly Uri SiteUrl = new("https://updates.example/");
     private static readonly string? TryUrl = Environment.GetEnvironmentVariable("BRONTO_UPDATE_URL");
     private static readonly Uri ManifestUrl = new(TryUrl ?? "https://updates.example/download/downloads.json");
@@ -250,9 +252,9 @@ public sealed class Updater
             else
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, release.Url);
-                // The header wait gets the same 30 second stall limit as each read below.
+                // The header wait gets the same stall limit as each read below.
                 using var headers = CancellationTokenSource.CreateLinkedTokenSource(cancel);
-                headers.CancelAfter(TimeSpan.FromSeconds(30));
+                headers.CancelAfter(StallLimit);
                 response = await _downloadHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headers.Token);
                 // The response is disposed here if it fails before the using block takes it.
                 try
@@ -281,7 +283,7 @@ public sealed class Updater
                     using var stall = CancellationTokenSource.CreateLinkedTokenSource(cancel);
                     // The 30 second limit applies to each read, not to the whole download, so a
                     // slow but moving transfer still finishes.
-                    stall.CancelAfter(TimeSpan.FromSeconds(30));
+                    stall.CancelAfter(StallLimit);
                     var read = await source.ReadAsync(buffer, stall.Token);
                     if (read == 0) break;
                     hash.AppendData(buffer, 0, read);
