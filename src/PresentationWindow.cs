@@ -54,7 +54,7 @@ public sealed class PresentationWindow : Window
 
     public void SetBlack(bool black) => _black.Visibility = black ? Visibility.Visible : Visibility.Collapsed;
 
-    /// <summary>The projection is a show screen (§5.5: no pointer machinery): the cursor stays visible in the
+    /// <summary>The projection is a show screen with no pointer machinery: the cursor stays visible in the
     /// windowed state used while developing, and hides only in true fullscreen.</summary>
     private void UpdateCursor() => Cursor = WindowStyle == WindowStyle.None ? Cursors.None : null;
 }

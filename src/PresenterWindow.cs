@@ -66,7 +66,7 @@ public partial class PresenterWindow : Window
         Closing += (_, _) => { if (!IsQuitting) { Shutdown(this); } };
 
         AllowDrop = true;
-        // Drop a PDF anywhere in the presenter window (§14.2): consumed here, never on the audience screen.
+        // Drop a PDF anywhere in the presenter window: consumed here, never on the audience screen.
         // Only .pdf drops are handled; anything else falls through and is ignored by the window default.
         DragOver += (_, e) =>
         {
@@ -123,7 +123,7 @@ public partial class PresenterWindow : Window
         SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
     }
 
-    /// <summary>A PDF file dropped on the window, or null when nothing droppable was dropped (§14.2).</summary>
+    /// <summary>A PDF file dropped on the window, or null when nothing droppable was dropped.</summary>
     public static string? DroppedPdf(DragEventArgs e) =>
         e.Data.GetData(DataFormats.FileDrop) is string[] files
             ? files.FirstOrDefault(f => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -150,7 +150,7 @@ public partial class PresenterWindow : Window
         // Arranging needs both windows shown first so their handles exist for placement.
         ArrangeWindows();
 
-        // Reassert after both windows are placed so the projection stays frontmost (§5.4, §5.5).
+        // Reassert after both windows are placed so the projection stays frontmost.
         Topmost = true;
         Topmost = false;
         Activate();
@@ -162,7 +162,7 @@ public partial class PresenterWindow : Window
         RenderThumbnails();
     }
 
-    /// <summary>§5.4: with two screens the console takes the primary screen and the projection the other
+    /// <summary>With two screens the console takes the primary screen and the projection the other
     /// (or the reverse when swapped); with one, the windows share it (console is not fullscreen).
     /// Runs again whenever displays change.</summary>
     private void ArrangeWindows()
@@ -249,7 +249,7 @@ public partial class PresenterWindow : Window
         }
         index = Math.Clamp(index, 0, _pdf.PageCount - 1);
 
-        // First navigation starts the timer (§12.2).
+        // First navigation starts the timer.
         if (!_timerStarted && index != _current)
         {
             _timerStarted = true;
@@ -276,7 +276,7 @@ public partial class PresenterWindow : Window
         Ui.PrevButton.IsEnabled = _current > 0;
         Ui.NextButton.IsEnabled = !atEnd;
 
-        // Freeze (§7.5) holds the show image; the console keeps updating behind the still.
+        // Freeze holds the show image; the console keeps updating behind the still.
         if (!_frozen)
         {
             _presentation.View.Show(_pdf, _current);
@@ -457,7 +457,7 @@ public partial class PresenterWindow : Window
     // Keyboard
     // ======================================================================
 
-    /// <summary>§7.7. Handled from both windows so the remote works while the projection is focused.</summary>
+    /// <summary>Handled from both windows so the remote works while the projection is focused.</summary>
     public void HandleKey(KeyEventArgs e, bool fromPresentation)
     {
         // With Alt held WPF reports Key.System, so the real key is read from SystemKey.
