@@ -14,7 +14,7 @@ public sealed class AppSettings
     /// </summary>
     private const int MaxRecent = 12;
 
-    public System.Collections.Generic.List<string> Recent { get; set; } = new System.Collections.Generic.List<string>();
+    public List<string> Recent { get; set; } = new List<string>();
 
     /// <summary>The last automatic update check.</summary>
     public string? LastUpdateCheck { get; set; }
@@ -23,12 +23,12 @@ public sealed class AppSettings
     public string? UpdateFound { get; set; }
 
     private static string FilePath => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "BrontoPDF", "settings.json");
 
     // The settings last lived under this name; pick them up on first launch and remove it.
     private static string LegacyFilePath => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "PdfPresenter", "settings.json");
 
     public static AppSettings Load()
@@ -69,7 +69,7 @@ public sealed class AppSettings
     {
         // Paths are matched case-insensitively, so the same file with different casing appears
         // once.
-        Recent.RemoveAll(p => string.Equals(p, path, System.StringComparison.OrdinalIgnoreCase));
+        Recent.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         // Most recent first, e.g. [a,b,c] plus b gives [b,a,c].
         Recent.Insert(0, path);
         if (Recent.Count > MaxRecent)

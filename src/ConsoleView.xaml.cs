@@ -113,7 +113,7 @@ public partial class ConsoleView
     private static Brush Brush(string color) => (Brush)new BrushConverter().ConvertFrom(color)!;
 
     /// <summary>The recent files list; hidden when there are none.</summary>
-    public void SetRecent(System.Collections.Generic.IEnumerable<string> paths)
+    public void SetRecent(IEnumerable<string> paths)
     {
         var items = paths.Select(p => new RecentItem(p)).ToList();
         RecentList.ItemsSource   = items;

@@ -11,7 +11,7 @@ public static class ContextMenuEntry
     /// <summary>
     /// Empty when the process path is unknown; the entry would then point at an empty path.
     /// </summary>
-    private static string ExePath => System.Environment.ProcessPath ?? "";
+    private static string ExePath => Environment.ProcessPath ?? "";
 
     /// <summary>
     /// Both paths are quoted so that paths with spaces reach the program as one argument each.

@@ -199,7 +199,7 @@ public partial class PresenterWindow : Window
     {
         // Posted at Background priority so the re-arrange runs after the display change settles,
         // and skipped once quitting.
-        Dispatcher.BeginInvoke(() => { if (!IsQuitting) { ArrangeWindows(); } }, System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(() => { if (!IsQuitting) { ArrangeWindows(); } }, DispatcherPriority.Background);
     }
 
     private void SwapScreens()
@@ -436,7 +436,7 @@ public partial class PresenterWindow : Window
         // focus.
         list.UpdateLayout();
         list.ScrollIntoView(list.SelectedItem);
-        if (((ItemsControl)list).ItemContainerGenerator.ContainerFromIndex(_current) is ListBoxItem container)
+        if (list.ItemContainerGenerator.ContainerFromIndex(_current) is ListBoxItem container)
         {
             container.Focus();
         }

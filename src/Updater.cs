@@ -24,7 +24,7 @@ public sealed class Updater
     private static readonly ECDsa? PublicKey = LoadPublicKey();
     private const string Platform = "windows";
     private static readonly string BuildVersion =
-        typeof(Updater).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        typeof(Updater).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "BrontoVersion")?.Value ?? "";
 
     private readonly HttpClient _http = NewClient(TimeSpan.FromSeconds(20));
@@ -55,7 +55,7 @@ public sealed class Updater
         {
             using var stream = typeof(Updater).Assembly.GetManifestResourceStream("BrontoPDF.update-key.pub");
             if (stream is null) return null;
-            using var reader = new System.IO.StreamReader(stream);
+            using var reader = new StreamReader(stream);
             var raw = Convert.FromBase64String(reader.ReadToEnd().Trim());
             // Accepts only an uncompressed P-256 point: 0x04 followed by 32-byte X and 32-byte Y.
             // Any other form leaves the key null and every signature check then fails.
@@ -132,7 +132,7 @@ public sealed class Updater
         try
         {
             data = ManifestUrl.IsFile
-                ? await System.IO.File.ReadAllBytesAsync(ManifestUrl.LocalPath, cancel)
+                ? await File.ReadAllBytesAsync(ManifestUrl.LocalPath, cancel)
                 : await _http.GetByteArrayAsync(ManifestUrl, cancel);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw new UpdateFailure(UpdateFailure.Kind.Cancelled); }
