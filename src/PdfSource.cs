@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Windows.Data.Pdf;

@@ -1,9 +1,5 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
-using BrontoPDF;
-using Forms = System.Windows.Forms;
 namespace BrontoPDF;
 public static class Program
 {

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Windows;
 using System.Windows.Markup;
 namespace BrontoPDF;
 public static class Strings

@@ -1,8 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using BrontoPDF;
 namespace BrontoPDF;
 /// <summary>
 /// The update bar: a visual state machine (available / checking / progress / up to date /
