@@ -54,7 +54,7 @@ public partial class PresenterWindow : Window
         {
             Index = i,
             ThumbHeight = Math.Round(OverviewThumbWidth / aspect),
-            StripWidth = Math.Round(90 * aspect) + 6,
+            StripWidth = Math.Round(ConsoleView.ThumbHeight * aspect) + 6,
         }));
         Ui.SetThumbs(_thumbs);
         Ui.NextCaption.Text = Strings.Get("console.next");
