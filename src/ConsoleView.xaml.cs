@@ -87,7 +87,7 @@ public partial class ConsoleView
     /// the keys and navigation, and shows the empty state and side panel; false reverses it.</summary>
     public void SetEmpty(bool empty)
     {
-        Visibility Vis(bool k) => k ? Visibility.Visible : Visibility.Collapsed;
+        Visibility Vis(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
         IsEmpty                                   = empty;
         EmptyState.Visibility = SidePanel.Visibility      = Vis(empty);
         // Showing slides always hides the update banner; becoming empty leaves its visibility as
@@ -170,17 +170,17 @@ public partial class ConsoleView
         double asp    = _slideAspect;
         // 3.4 is ColumnRatio + 1, so the two columns share the width 2.4 : 1. For W = 1920:
         // (1920-48-20)/3.4 ≈ 544.7, giving a current column of ≈ 1307.3.
-        double avail  = (W - 2 * Edge - ColumnGap) / 3.4;       // the next slide's width
-        double colW   = avail * ColumnRatio;
+        double nextW  = (W - 2 * Edge - ColumnGap) / 3.4;       // the next slide's width
+        double colW   = nextW * ColumnRatio;
         double nextL  = Edge + colW + ColumnGap;
-        double nextH  = avail / asp;
+        double nextH  = nextW / asp;
 
         // Height depends on the column width: first set the font size, then measure.
-        double timerFont  = Math.Max(Edge, Math.Min(84, Math.Floor(avail * 0.23)));
+        double timerFont  = Math.Max(Edge, Math.Min(84, Math.Floor(nextW * 0.23)));
         TimerText.FontSize   = timerFont;
         TimerText.LineHeight = Math.Round(timerFont * 1.15);
-        TimerBlock.Width     = avail;
-        TimerBlock.Measure(new Size(avail, double.PositiveInfinity));
+        TimerBlock.Width     = nextW;
+        TimerBlock.Measure(new Size(nextW, double.PositiveInfinity));
         double timerTop    = SlidesTop + nextH + 6;
         double timerBottom = timerTop + TimerBlock.DesiredSize.Height;
 
@@ -199,7 +199,7 @@ public partial class ConsoleView
         Place(EmptyState,  Edge,    SlidesTop, mainW, mainH);
         // Stays 48 narrower than the slide area and never negative.
         RecentBox.Width = Math.Max(0, Math.Min(RecentWidth, mainW - 48));
-        Place(NextBox,     nextL,   SlidesTop, avail, nextH);
+        Place(NextBox,     nextL,   SlidesTop, nextW, nextH);
         Place(TimerBlock,  nextL,   timerTop);
         Place(StripScroll, Edge - StripFrame, stripTop, W - 2 * (Edge - StripFrame), stripH);
 

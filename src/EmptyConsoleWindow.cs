@@ -135,8 +135,8 @@ public sealed class EmptyConsoleWindow : Window
 			Filter = Strings.Get("start.openDialogFilter") + " (*.pdf)|*.pdf",
 		};
 		// Starts the dialog in the folder of the newest recent file that still exists.
-		var folder = _settings.Recent.FirstOrDefault(File.Exists);
-		if (folder != null) dialog.InitialDirectory = Path.GetDirectoryName(folder);
+		var newest = _settings.Recent.FirstOrDefault(File.Exists);
+		if (newest != null) dialog.InitialDirectory = Path.GetDirectoryName(newest);
 		_browsing = true;
 		try
 		{

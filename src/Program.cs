@@ -94,7 +94,7 @@ public static class Program
             Updater.CleanUp();
             ContextMenuEntry.RefreshIfMoved();
             var opt = Options.Parse(args);
-            if (opt.File is { } dropped) OpenPdf(dropped, opt);
+            if (opt.File is { } file) OpenPdf(file, opt);
             else ShowEmpty();
         };
         return app.Run();
